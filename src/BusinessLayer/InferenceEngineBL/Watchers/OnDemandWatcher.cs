@@ -1,0 +1,44 @@
+using System;
+using System.ComponentModel.Composition;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using Solution.ServiceCore.Helpers;
+using VAIOCareToolkit.App;
+using VAIOCareToolkit.PubSub;
+
+namespace Solution.InferenceEngineBL.Watchers
+{
+	[PartCreationPolicy(CreationPolicy.Shared)]
+	[Export]
+	public class OnDemandWatcher : BaseFileWatcher
+	{
+
+		public OnDemandWatcher()
+			: base(ConfigHelper.InferencesFolder, "ondemand.trg") {
+			Logger.Trace(">> OnDemandWatcher()");
+			Watcher.IncludeSubdirectories = false;
+			Logger.Trace("<< OnDemandWatcher()");
+		}
+
+		public override void Dispose() {
+			Logger.Trace(">> KnowledgeWatcher.Dispose()");
+			base.Dispose();
+			Logger.Trace("<< KnowledgeWatcher.Dispose()");
+		}
+
+		protected override void FileChanged(object sender, FileSystemEventArgs e) {
+			if(String.Compare(e.Name, "ondemand.trg", true, CultureInfo.InvariantCulture) == 0) {
+				string ondemandTargetFile = Path.Combine(ConfigHelper.InferencesFolder, "ondemand.trg");
+				if(File.Exists(ondemandTargetFile)) {
+					Thread.Sleep(1000);
+					BaseFileHelper.DeleteFile(ondemandTargetFile);
+
+					// Notify all listeners
+					var cpcxme = new CrossPluginCommandXME {Command = "VaioCareUIDisplayed"};
+					CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+				}
+			}
+		}
+	}
+}

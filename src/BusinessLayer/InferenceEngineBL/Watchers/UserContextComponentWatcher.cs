@@ -1,0 +1,82 @@
+using System;
+using System.ComponentModel.Composition;
+using System.IO;
+using Solution.InferenceEngineCore.Reasoners;
+using Solution.ServiceCore.Helpers;
+using Solution.Types.InferenceEngine;
+using Solution.Types.Logger;
+using VAIOCareToolkit.App;
+using VAIOCareToolkit.PubSub;
+
+namespace Solution.InferenceEngineBL.Watchers
+{
+	[PartCreationPolicy(CreationPolicy.Shared)]
+	[Export]
+	public class UserContextComponentWatcher : BaseFileWatcher
+	{
+		#region Fields
+
+		private ISolutionInferenceEngine _actualInferenceEngine;
+		private ISolutionReasoner _inferenceEngine;
+		private readonly LoggerEx _logger = LoggerEx.Instance;
+
+		// To avoid race condition
+		private readonly object ExecuteLock = new object();
+
+		private string _oldCountry = string.Empty;
+		private string _oldLanguage = string.Empty;
+		#endregion
+
+		// Lazily creates a single instance of the Simple Reasoner
+		private ISolutionReasoner TemporaryInferenceEngine
+		{
+			get { return _inferenceEngine ?? (_inferenceEngine = new SimpleReasoner()); }
+		}
+
+		public UserContextComponentWatcher()
+			: base(ConfigHelper.KnowledgeStoreFolder, "UserContext.ttl") { }
+
+		protected override void FileChanged(object sender, FileSystemEventArgs e) {
+			lock(ExecuteLock) {
+				try {
+					string userContextDocumentRight = UserContextFileHelper.ReadContext();
+
+					if(string.IsNullOrWhiteSpace(userContextDocumentRight))
+						return;
+
+					TemporaryInferenceEngine.UserContext.Clear();
+					TemporaryInferenceEngine.UserContext.LoadFromTurtleString(userContextDocumentRight);
+
+					_logger.Trace(">> UserContextComponentWatcher.FileChanged()");
+					ComponentKnowledge componentka = TemporaryInferenceEngine.GetComponentKnowledge();
+
+					if(!componentka.IsEmpty()) {
+
+						if(componentka.Country != _oldCountry || componentka.Language != _oldLanguage) {
+							_logger.Trace("   Component information is new or different from previous data");
+
+							string knowledgeDocument = KnowledgeStoreFileHelper.ReadContent(componentka.Language);
+							_actualInferenceEngine.InitializeWithContextTtl(knowledgeDocument, userContextDocumentRight);
+							_actualInferenceEngine.UpdateInferences(string.Empty);
+
+							Logger.Debug("    Inferences updated - publishing command to any listeners");
+							var cpcxme = new CrossPluginCommandXME {Command = "KnowledgeStoreUpdated"};
+							CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+						}
+					}
+					_oldCountry = componentka.Country;
+					_oldLanguage = componentka.Language;
+					_logger.Trace("<< UserContextComponentWatcher.FileChanged()");
+				}
+				catch(Exception ex) {
+					_logger.ErrorException("Exception in FileChanged().\n" + ex.StackTrace, ex);
+				}
+			}
+		}
+
+		public void Initialize(ISolutionInferenceEngine inferenceEngine) {
+			_actualInferenceEngine = inferenceEngine;
+		}
+
+	}
+}

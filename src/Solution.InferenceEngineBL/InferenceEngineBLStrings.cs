@@ -1,0 +1,7 @@
+namespace Solution.InferenceEngineBL
+{
+    public class InferenceEngineStrings
+    {
+        public const string InferenceEngine = "InferenceEngineBL.InferenceEngine";
+    }
+}
