@@ -4,10 +4,10 @@ using System.ComponentModel.Composition;
 using System.Linq;
 using Solution.Types.Logger;
 using Solution.Types.Time;
-using PELVOVANCareToolkit.APIs;
-using PELVOVANCareToolkit.App;
-using PELVOVANCareToolkit.PubSub.ProcessBridge;
-using PELVOVANCareToolkit.APIs.Notification;
+using VAIOCareToolkit.APIs;
+using VAIOCareToolkit.App;
+using VAIOCareToolkit.PubSub.ProcessBridge;
+using VAIOCareToolkit.APIs.Notification;
 using Solution.ServiceCore.Helpers;
 using Solution.Types.InferenceEngine;
 using Solution.Types.InferenceEngine.KnowledgeClasses;
@@ -60,7 +60,7 @@ namespace Solution.InferenceEngineBL.Alert
                         Data = item.ProblemId,
                         Command = "PELVOVANCareNavigation",
                         Parameter = "Solve",
-                        TargetProcess = PELVOVANCareToolkit.App.VCHostProcess.ExecutionProcess
+                        TargetProcess = VAIOCareToolkit.App.VCHostProcess.ExecutionProcess
                     };
                     CrossModuleCommunication<CrossProcessCommandXME>.Publish(command);
                 }
