@@ -27,7 +27,7 @@ namespace Solution.InferenceEngineBL.Tests
 	// Does what the start does, once: a temporary data folder holding the sample cabinet, the agent service composed and loaded.
 	public class HostFixture
 	{
-		public const string Prefix = "@prefix sc: <urn:solution:sc#> .\n";
+		public const string Prefix = TurtleBuilder.PrefixLine + "\n";
 		public readonly ConcurrentQueue<CrossPluginCommandXME> Published = new ConcurrentQueue<CrossPluginCommandXME>();
 		public readonly ConcurrentQueue<CrossProcessCommandXME> ProcessCommands = new ConcurrentQueue<CrossProcessCommandXME>();
 		private readonly StringWriter _output = new StringWriter();
