@@ -171,6 +171,8 @@ namespace Solution.InferenceEngineBL.Watchers
 				IsCollecting = false;
 			}
 
+			if(NewFilesWhileCollecting)
+				_collectionTimer.Start();
 			Logger.Trace("<< SymptomsWatcher.CollectSymptoms()");
 		}
 		
