@@ -40,7 +40,7 @@ namespace Solution.InferenceEngineBL.Tests
 		public void Job01_AgentServiceStartLoadsKnowledgeWritesInferencesAndPublishes() {
 			Assert.True(_host.PublishedSince(0, "InferenceEngineInitialized"));
 			Assert.True(File.Exists(Path.Combine(ConfigHelper.InferencesFolder, "Inferences.xml")));
-			Assert.Equal(new[] { "sc:CheckBattery", "sc:CheckDisk" }, _host.Engine.Diagnostics.Select(d => d.Id).OrderBy(id => id));
+			Assert.Equal(new[] { "sc:CheckBattery", "sc:CheckDisk", "sc:CheckStorage" }, _host.Engine.Diagnostics.Select(d => d.Id).OrderBy(id => id));
 			Assert.True(AppCore.WcfHosts.Hosts.ContainsKey("Search"));
 		}
 
@@ -120,6 +120,9 @@ namespace Solution.InferenceEngineBL.Tests
 			HostFixture.WaitFor(() => _host.OutputCount("Toast: ") == 2);
 			Assert.Equal("Your disk is almost full\nYour battery is wearing out\n", toast.LastText.Replace("\r", ""));
 			HostFixture.WaitFor(() => _host.Engine.AlertedProblemIds.Contains("sc:LowDiskSpace"));
+			// Each diagnostic that generates its symptom is recorded in an entry and a file of its own.
+			HostFixture.WaitFor(() => _host.Engine.GetInferenceGram().Agent.AlertedProblems.Where(ap => ap.Problem == "sc:LowDiskSpace")
+				.Select(ap => ap.Diagnostic).OrderBy(id => id).SequenceEqual(new[] { "sc:CheckDisk", "sc:CheckStorage" }));
 			Assert.Contains("sc:BatteryDegraded", _host.Engine.AlertedProblemIds);
 		}
 
@@ -131,7 +134,7 @@ namespace Solution.InferenceEngineBL.Tests
 			int mark = _host.Published.Count;
 			File.Copy("KnowledgeStore.en.cab", Path.Combine(ConfigHelper.KnowledgeStoreFolder, "KnowledgeStore.en.cab"), true);
 			HostFixture.WaitFor(() => _host.PublishedSince(mark, "KnowledgeStoreUpdated"));
-			Assert.Equal(2, _host.Engine.Diagnostics.Count);
+			Assert.Equal(3, _host.Engine.Diagnostics.Count);
 		}
 
 		[Fact]
@@ -141,7 +144,7 @@ namespace Solution.InferenceEngineBL.Tests
 			int mark = _host.Published.Count;
 			_host.Engine.UpdateContext(HostFixture.Prefix + "sc:UserComponent a sc:Component ; sc:country \"DE\" ; sc:language \"de\" .", true);
 			HostFixture.WaitFor(() => _host.PublishedSince(mark, "KnowledgeStoreUpdated"));
-			Assert.Equal(2, _host.Engine.Diagnostics.Count);
+			Assert.Equal(3, _host.Engine.Diagnostics.Count);
 
 			mark = _host.Published.Count;
 			File.WriteAllText(UserContextFileHelper.UserContextFile, UserContextFileHelper.ReadContext());
@@ -198,7 +201,7 @@ namespace Solution.InferenceEngineBL.Tests
 		[Fact]
 		public void Job11_DiagnosticsQueryAnswersTheScheduleCollection() {
 			var collection = (RetrievedScheduleCollection)CrossModuleCommunication<CrossPluginCommandXME>.Query("Solution.InferenceEngineBL", new CrossPluginCommandXME { Command = "GetDiagnosticsCommand" });
-			Assert.Equal(2, collection.Diagnostics.Count);
+			Assert.Equal(3, collection.Diagnostics.Count);
 			Assert.NotNull(collection.PersistedSchedule);
 			Assert.Same(_host.Engine, collection.InferenceEngine);
 			Assert.Null(CrossModuleCommunication<CrossPluginCommandXME>.Query("Solution.InferenceEngineBL", new CrossPluginCommandXME { Command = "Other" }));

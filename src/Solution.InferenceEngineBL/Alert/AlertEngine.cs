@@ -312,11 +312,6 @@ namespace Solution.InferenceEngineBL.Alert
         private void CreateNewTurtleForAlertedProblem(ProblemKnowledge displayProblems)
         {
             _logger.Debug("<< CreateNewTurtleForAlertedProblem");
-            TurtleBuilder file = new TurtleBuilder();
-
-            DateTime now = DateTime.Now;
-            string alertProblemID = "sc:AlertedProblemID-" + now.ToUniversalTime().ToString("MMddyyyy-HHmmss");
-            file.BeginAlertedProblemEntry(alertProblemID);
 
             InferenceGram ig = _engine.GetInferenceGram();
             List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblems.SymptomIds.Contains(s.Id)).ToList();
@@ -328,6 +323,11 @@ namespace Solution.InferenceEngineBL.Alert
                 if (displayProblems.Alertable)
                 {
                     _logger.Debug("<< CreateNewTurtleForAlertedProblem: " + dig.Id);
+                    TurtleBuilder file = new TurtleBuilder();
+
+                    DateTime now = DateTime.Now;
+                    string alertProblemID = "sc:AlertedProblemID-" + now.ToUniversalTime().ToString("MMddyyyy-HHmmss");
+                    file.BeginAlertedProblemEntry(alertProblemID);
                     file.AddComponent(TurtleComponent.HasDiagnostic, dig.Id);
                     file.AddComponent(TurtleComponent.Computes, displayProblems.Id);
                     file.AddTimeStamp(DateTime.Now.ToUniversalTime());
