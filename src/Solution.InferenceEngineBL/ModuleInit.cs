@@ -76,7 +76,7 @@ namespace Solution.InferenceEngineBL
                             return;
                         }
 
-                        var diagnostic = SymptomModel.CreateSymptomFromDiagnostic(psResult, (string) obj.Parameter);
+                        var diagnostic = SymptomModel.CreateSymptomFromDiagnostic(psResult, obj.Parameter);
 
                         _inferenceEngine.UpdateContext(diagnostic, true);
                         _inferenceEngine.UpdateInferences(String.Empty);

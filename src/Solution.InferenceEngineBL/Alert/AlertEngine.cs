@@ -60,7 +60,7 @@ namespace Solution.InferenceEngineBL.Alert
                         Data = item.ProblemId,
                         Command = "PELVOVANCareNavigation",
                         Parameter = "Solve",
-                        TargetProcess = VAIOCareToolkit.App.VCHostProcess.ExecutionProcess
+                        TargetProcess = VCHostProcess.ExecutionProcess
                     };
                     CrossModuleCommunication<CrossProcessCommandXME>.Publish(command);
                 }
@@ -80,10 +80,10 @@ namespace Solution.InferenceEngineBL.Alert
                 try
                 {
                     var alertableProblems = GetAlertableProblems().ToList();
-                    var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] < Types.Time.TestableTime.Now).ToList();
+                    var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] < TestableTime.Now).ToList();
 
                     _notifedProblems.Clear();
-                    alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds((double)2)));
+                    alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
                     AlertUserToProblems(displayProblems);
                 }
                 catch (Exception ex)
@@ -103,10 +103,10 @@ namespace Solution.InferenceEngineBL.Alert
             try
             {
                 var alertableProblems = GetAlertableProblems().ToList();
-                var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] >= Types.Time.TestableTime.Now).ToList();
+                var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] >= TestableTime.Now).ToList();
 
                 _notifedProblems.Clear();
-                alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds((double)2)));
+                alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
                 AlertUserToProblems(displayProblems);
             }
             catch (Exception ex)
@@ -264,7 +264,7 @@ namespace Solution.InferenceEngineBL.Alert
             string checkStr = problemKnowledge.Severity.ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (!string.IsNullOrEmpty(checkStr))
             {
-                severity = double.Parse(problemKnowledge.Severity.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                severity = double.Parse(checkStr);
                 _logger.Debug("   \"{0}\" severity is {1}", LoggerEx.LoggingFilter.InferenceEngine, problemKnowledge.Title, problemKnowledge.Severity);
             }
 
@@ -345,8 +345,7 @@ namespace Solution.InferenceEngineBL.Alert
                     }
                     file.EndEntry();
                     
-                    string fileName = string.Empty;
-                    fileName = String.Format("alertedProblem_{0:MMddyyyy_HHmmss}.ttl", DateTime.Now);
+                    string fileName = String.Format("alertedProblem_{0:MMddyyyy_HHmmss}.ttl", DateTime.Now);
                     var path = System.IO.Path.Combine(ConfigHelper.SymptomsFolder, fileName);
                     try
                     {                        
@@ -442,7 +441,7 @@ namespace Solution.InferenceEngineBL.Alert
         {
             TimeSpan timespan = ScheduleHelper.CalculateTimespanDuration(knowledge.AlertInterval, knowledge.AlertIntervalUnit);
 
-            return Types.Time.TestableTime.UtcNow.Add(timespan);
+            return TestableTime.UtcNow.Add(timespan);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Solution.InferenceEngineBL.Watchers
         private AlertEngine _alertEngine;
 
         public InferencesFileWatcher()
-            : base(Solution.ServiceCore.Helpers.ConfigHelper.InferencesFolder, "Inferences.xml")
+            : base(ConfigHelper.InferencesFolder, "Inferences.xml")
         {
         }
 
