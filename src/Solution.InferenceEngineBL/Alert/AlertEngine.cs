@@ -24,7 +24,7 @@ namespace Solution.InferenceEngineBL.Alert
         private readonly LoggerEx _logger = LoggerEx.Instance;
 
         private DateTime _lastAlertItemDt;
-        private Dictionary<string, DateTime> _notifedProblems;
+        private Dictionary<string, DateTime> _notifiedProblems;
         private List<string> _previouslyShownProblems;
         private readonly List<string> _fadedAlerts;
         private readonly Action<List<NotificationItemState>> _notificationClicked;
@@ -41,7 +41,7 @@ namespace Solution.InferenceEngineBL.Alert
             _lastAlertItemDt = DateTime.MinValue;
             _previouslyShownProblems = new List<string>();
             _fadedAlerts = new List<string>();
-            _notifedProblems = new Dictionary<string, DateTime>();
+            _notifiedProblems = new Dictionary<string, DateTime>();
             _notificationClicked = OnNotificationClick;
         }
         
@@ -80,10 +80,10 @@ namespace Solution.InferenceEngineBL.Alert
                 try
                 {
                     var alertableProblems = GetAlertableProblems().ToList();
-                    var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] < TestableTime.Now).ToList();
+                    var displayProblems = alertableProblems.Where(p => (!_notifiedProblems.ContainsKey(p.Id)) || _notifiedProblems[p.Id] < TestableTime.Now).ToList();
 
-                    _notifedProblems.Clear();
-                    alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
+                    _notifiedProblems.Clear();
+                    alertableProblems.ForEach(p => _notifiedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
                     AlertUserToProblems(displayProblems);
                 }
                 catch (Exception ex)
@@ -103,10 +103,10 @@ namespace Solution.InferenceEngineBL.Alert
             try
             {
                 var alertableProblems = GetAlertableProblems().ToList();
-                var displayProblems = alertableProblems.Where(p => (!_notifedProblems.ContainsKey(p.Id)) || _notifedProblems[p.Id] >= TestableTime.Now).ToList();
+                var displayProblems = alertableProblems.Where(p => (!_notifiedProblems.ContainsKey(p.Id)) || _notifiedProblems[p.Id] >= TestableTime.Now).ToList();
 
-                _notifedProblems.Clear();
-                alertableProblems.ForEach(p => _notifedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
+                _notifiedProblems.Clear();
+                alertableProblems.ForEach(p => _notifiedProblems.Add(p.Id, DateTime.Now.AddSeconds(2)));
                 AlertUserToProblems(displayProblems);
             }
             catch (Exception ex)
@@ -294,33 +294,33 @@ namespace Solution.InferenceEngineBL.Alert
         /// <summary>
         /// Record problem to "alertedProblemKnowledge.ttl" file with textKnowledge component.
         /// </summary>
-        /// <param name="displayProblems">ProblemKnowledge</param>
-        private void SaveAlertedProblem(ProblemKnowledge displayProblems)
+        /// <param name="displayProblem">ProblemKnowledge</param>
+        private void SaveAlertedProblem(ProblemKnowledge displayProblem)
         {
-            List<AlertedProblemKnowledge> list = GetTheProblemAlertedInfromation(displayProblems);
+            List<AlertedProblemKnowledge> list = GetTheProblemAlertedInformation(displayProblem);
             if (list != null && list.Any())
-                UpdateTurtleForAlertedProblem(list, displayProblems);
+                UpdateTurtleForAlertedProblem(list, displayProblem);
             else
-                CreateNewTurtleForAlertedProblem(displayProblems);
+                CreateNewTurtleForAlertedProblem(displayProblem);
         }
 
         /// <summary>
         /// Alert problem was never appear so this will be the first alerted problem.
         /// Need to record it down to Turtle file.
         /// </summary>
-        /// <param name="displayProblems">ProblemKnowledge</param>
-        private void CreateNewTurtleForAlertedProblem(ProblemKnowledge displayProblems)
+        /// <param name="displayProblem">ProblemKnowledge</param>
+        private void CreateNewTurtleForAlertedProblem(ProblemKnowledge displayProblem)
         {
             _logger.Debug("<< CreateNewTurtleForAlertedProblem");
 
             InferenceGram ig = _engine.GetInferenceGram();
-            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblems.SymptomIds.Contains(s.Id)).ToList();
+            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblem.SymptomIds.Contains(s.Id)).ToList();
             List<DiagnosticActionKnowledge> actions = ig.Diagnostics.SelectMany(d => symptoms, (d, s) => new { d, s })
                                                       .Where(d => d.d.GeneratesSymptomIds.Contains(d.s.Id))
                                                       .Select(d => d.d).ToList();
             foreach (var dig in actions)
             {
-                if (displayProblems.Alertable)
+                if (displayProblem.Alertable)
                 {
                     _logger.Debug("<< CreateNewTurtleForAlertedProblem: " + dig.Id);
                     TurtleBuilder file = new TurtleBuilder();
@@ -329,7 +329,7 @@ namespace Solution.InferenceEngineBL.Alert
                     string alertProblemID = "sc:AlertedProblemID-" + now.ToUniversalTime().ToString("MMddyyyy-HHmmss");
                     file.BeginAlertedProblemEntry(alertProblemID);
                     file.AddComponent(TurtleComponent.HasDiagnostic, dig.Id);
-                    file.AddComponent(TurtleComponent.Computes, displayProblems.Id);
+                    file.AddComponent(TurtleComponent.Computes, displayProblem.Id);
                     file.AddTimeStamp(DateTime.Now.ToUniversalTime());
 
                     if (dig.AlertInterval == 0)
@@ -365,22 +365,22 @@ namespace Solution.InferenceEngineBL.Alert
         /// Update existing Turtle file.
         /// </summary>
         /// <param name="list">List<AlertedProblemKnowledge></param>
-        /// <param name="displayProblems">ProblemKnowledge</param>
-        private void UpdateTurtleForAlertedProblem(List<AlertedProblemKnowledge> list, ProblemKnowledge displayProblems)
+        /// <param name="displayProblem">ProblemKnowledge</param>
+        private void UpdateTurtleForAlertedProblem(List<AlertedProblemKnowledge> list, ProblemKnowledge displayProblem)
         {
             _logger.Debug("<< UpdateTurtleForAlertedProblem");
 
             InferenceGram ig = _engine.GetInferenceGram();
-            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblems.SymptomIds.Contains(s.Id)).ToList();
+            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblem.SymptomIds.Contains(s.Id)).ToList();
             List<DiagnosticActionKnowledge> digs = ig.Diagnostics.SelectMany(d => symptoms, (d, s) => new { d, s })
                                                       .Where(d => d.d.GeneratesSymptomIds.Contains(d.s.Id))
                                                       .Select(d => d.d).ToList();
             foreach (var item in list)
             {
                 var dig = digs.Where(s => s.Id == item.Diagnostic).FirstOrDefault();
-                if (item.Problem.Equals(displayProblems.Id) && dig != null)
+                if (item.Problem.Equals(displayProblem.Id) && dig != null)
                 {
-                    _logger.Debug("<< UpdateTurtleForAlertedProblem: " + displayProblems.Id);                    
+                    _logger.Debug("<< UpdateTurtleForAlertedProblem: " + displayProblem.Id);                    
                     if (dig.AlertInterval == 0)
                     {
                         dig.AlertInterval = (int)dig.Interval;
@@ -396,18 +396,18 @@ namespace Solution.InferenceEngineBL.Alert
         /// <summary>
         /// Get info from Turtle file for problem which has alert.
         /// </summary>
-        /// <param name="displayProblems">ProblemKnowledge</param>
+        /// <param name="displayProblem">ProblemKnowledge</param>
         /// <returns>List<AlertedProblemKnowledge></returns>
-        private List<AlertedProblemKnowledge> GetTheProblemAlertedInfromation(ProblemKnowledge displayProblems)
+        private List<AlertedProblemKnowledge> GetTheProblemAlertedInformation(ProblemKnowledge displayProblem)
         {
             InferenceGram ig = _engine.GetInferenceGram();
-            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblems.SymptomIds.Contains(s.Id)).ToList();
+            List<SymptomKnowledge> symptoms = ig.Symptoms.Where(s => displayProblem.SymptomIds.Contains(s.Id)).ToList();
             List<DiagnosticActionKnowledge> digs = ig.Diagnostics.SelectMany(d => symptoms, (d, s) => new { d, s })
                                                       .Where(d => d.d.GeneratesSymptomIds.Contains(d.s.Id))
                                                       .Select(d => d.d).ToList();
 
             List<AlertedProblemKnowledge> list =
-                    ig.Agent.AlertedProblems.Where(ap => ap.Problem.Equals(displayProblems.Id)).ToList();
+                    ig.Agent.AlertedProblems.Where(ap => ap.Problem.Equals(displayProblem.Id)).ToList();
 
             List<AlertedProblemKnowledge> alerted = (from ap in list
                                                      from d in digs
@@ -421,10 +421,10 @@ namespace Solution.InferenceEngineBL.Alert
             return null;
         }
 
-        private bool IsTimeToAlert(ProblemKnowledge displayProblems)
+        private bool IsTimeToAlert(ProblemKnowledge displayProblem)
         {
             bool bResult = true;
-            List<AlertedProblemKnowledge> list = GetTheProblemAlertedInfromation(displayProblems);
+            List<AlertedProblemKnowledge> list = GetTheProblemAlertedInformation(displayProblem);
             
             if (list != null && list.Any())
             {

@@ -43,8 +43,8 @@ namespace Solution.InferenceEngineBL.Watchers
 				UpdateInferencesXml();
 
 				Logger.Debug("Inferences updated - publishing command to any listeners");
-				var cpcxme = new CrossPluginCommandXME {Command = "KnowledgeStoreUpdated"};
-				CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+				var command = new CrossPluginCommandXME {Command = "KnowledgeStoreUpdated"};
+				CrossModuleCommunication<CrossPluginCommandXME>.Publish(command);
 			}
 			catch(Exception e) {
 				Logger.ErrorException("Unable to initialize the Inference Engine.", e, LoggerEx.LoggingFilter.Detailed);

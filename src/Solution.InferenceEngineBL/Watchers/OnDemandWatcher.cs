@@ -35,8 +35,8 @@ namespace Solution.InferenceEngineBL.Watchers
 					BaseFileHelper.DeleteFile(ondemandTargetFile);
 
 					// Notify all listeners
-					var cpcxme = new CrossPluginCommandXME {Command = "VaioCareUIDisplayed"};
-					CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+					var command = new CrossPluginCommandXME {Command = "VaioCareUIDisplayed"};
+					CrossModuleCommunication<CrossPluginCommandXME>.Publish(command);
 				}
 			}
 		}

@@ -49,7 +49,7 @@ namespace Solution.InferenceEngineBL.Watchers
 			Logger.Trace("<< SymptomsWatcher()");
 		}
 
-		#region Poperties
+		#region Properties
 		public bool IsCollecting { get; set; }
 		public bool NewFilesWhileCollecting { get; set; }
 		#endregion
@@ -114,8 +114,8 @@ namespace Solution.InferenceEngineBL.Watchers
 							InferenceEngine = Engine,
 						};
 
-						var cpcxme = new CrossPluginCommandXME {Command = "Solution.Scheduler.DiagnosticKnowledge", Data = models};
-						CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+						var command = new CrossPluginCommandXME {Command = "Solution.Scheduler.DiagnosticKnowledge", Data = models};
+						CrossModuleCommunication<CrossPluginCommandXME>.Publish(command);
 
 					}
 					else

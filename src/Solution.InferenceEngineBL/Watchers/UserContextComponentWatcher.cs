@@ -39,33 +39,33 @@ namespace Solution.InferenceEngineBL.Watchers
 		protected override void FileChanged(object sender, FileSystemEventArgs e) {
 			lock(ExecuteLock) {
 				try {
-					string userContextDocumentRight = UserContextFileHelper.ReadContext();
+					string userContextDocument = UserContextFileHelper.ReadContext();
 
-					if(string.IsNullOrWhiteSpace(userContextDocumentRight))
+					if(string.IsNullOrWhiteSpace(userContextDocument))
 						return;
 
 					TemporaryInferenceEngine.UserContext.Clear();
-					TemporaryInferenceEngine.UserContext.LoadFromTurtleString(userContextDocumentRight);
+					TemporaryInferenceEngine.UserContext.LoadFromTurtleString(userContextDocument);
 
 					_logger.Trace(">> UserContextComponentWatcher.FileChanged()");
-					ComponentKnowledge componentka = TemporaryInferenceEngine.GetComponentKnowledge();
+					ComponentKnowledge componentKnowledge = TemporaryInferenceEngine.GetComponentKnowledge();
 
-					if(!componentka.IsEmpty()) {
+					if(!componentKnowledge.IsEmpty()) {
 
-						if(componentka.Country != _oldCountry || componentka.Language != _oldLanguage) {
+						if(componentKnowledge.Country != _oldCountry || componentKnowledge.Language != _oldLanguage) {
 							_logger.Trace("   Component information is new or different from previous data");
 
-							string knowledgeDocument = KnowledgeStoreFileHelper.ReadContent(componentka.Language);
-							_actualInferenceEngine.InitializeWithContextTtl(knowledgeDocument, userContextDocumentRight);
+							string knowledgeDocument = KnowledgeStoreFileHelper.ReadContent(componentKnowledge.Language);
+							_actualInferenceEngine.InitializeWithContextTtl(knowledgeDocument, userContextDocument);
 							_actualInferenceEngine.UpdateInferences(string.Empty);
 
 							Logger.Debug("    Inferences updated - publishing command to any listeners");
-							var cpcxme = new CrossPluginCommandXME {Command = "KnowledgeStoreUpdated"};
-							CrossModuleCommunication<CrossPluginCommandXME>.Publish(cpcxme);
+							var command = new CrossPluginCommandXME {Command = "KnowledgeStoreUpdated"};
+							CrossModuleCommunication<CrossPluginCommandXME>.Publish(command);
 						}
 					}
-					_oldCountry = componentka.Country;
-					_oldLanguage = componentka.Language;
+					_oldCountry = componentKnowledge.Country;
+					_oldLanguage = componentKnowledge.Language;
 					_logger.Trace("<< UserContextComponentWatcher.FileChanged()");
 				}
 				catch(Exception ex) {
