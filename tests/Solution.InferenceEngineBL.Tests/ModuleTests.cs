@@ -14,13 +14,13 @@ using Xunit;
 
 namespace Solution.InferenceEngineBL.Tests
 {
-	// One test for each job of JOBS.md, through ModuleInit as the start loads it.
+	// What the plug-in does, through ModuleInit as the start loads it.
 	[Collection("Host")]
-	public class JobTests
+	public class ModuleTests
 	{
 		private readonly HostFixture _host;
 
-		public JobTests(HostFixture host) {
+		public ModuleTests(HostFixture host) {
 			_host = host;
 		}
 
@@ -37,7 +37,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job01_AgentServiceStartLoadsKnowledgeWritesInferencesAndPublishes() {
+		public void AgentServiceStartLoadsKnowledgeWritesInferencesAndPublishes() {
 			Assert.True(_host.PublishedSince(0, "InferenceEngineInitialized"));
 			Assert.True(File.Exists(Path.Combine(ConfigHelper.InferencesFolder, "Inferences.xml")));
 			Assert.Equal(new[] { "sc:CheckBattery", "sc:CheckDisk", "sc:CheckStorage" }, _host.Engine.Diagnostics.Select(d => d.Id).OrderBy(id => id));
@@ -52,7 +52,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job02_AppHostStartAddsTheUserComponentAndKeepsTheContext() {
+		public void AppHostStartAddsTheUserComponentAndKeepsTheContext() {
 			_host.Engine.AssertSchedule(Schedule("sc:AppHostCheck"), true);
 			AppCore.HostProcess = VCHostProcess.VCAppHost;
 			try {
@@ -69,7 +69,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job03_SymptomFileIsAssertedBackedUpAndScheduleChangePublished() {
+		public void SymptomFileIsAssertedBackedUpAndScheduleChangePublished() {
 			int mark = _host.Published.Count;
 			HostFixture.DropSymptoms("collect.ttl", "sc:UnknownSymptom a sc:Instance ; sc:found \"true\" ; sc:timeStamp \"" + HostFixture.Now() + "\" .\n"
 				+ "sc:CollectCheck a sc:Schedule ; sc:hasDiagnostic sc:CheckBattery .");
@@ -90,7 +90,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job04_AlertShowsOneToastRecordsItAndClickNavigates() {
+		public void AlertShowsOneToastRecordsItAndClickNavigates() {
 			HostFixture.DropSymptoms("alert.ttl", "sc:BatteryWorn a sc:Instance ; sc:found \"true\" ; sc:timeStamp \"" + HostFixture.Now() + "\" .");
 			HostFixture.WaitFor(() => _host.OutputCount("Toast: ") == 1);
 			var toast = (ToastNotification)AppCore.ApplicationService.GetInstanceOf<INotification>();
@@ -127,7 +127,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job05_ReplacedKnowledgeStoreReinitializesTheEngine() {
+		public void ReplacedKnowledgeStoreReinitializesTheEngine() {
 			_host.Engine.InitializeWithContextTtl(string.Empty, UserContextFileHelper.ReadContext());
 			_host.Engine.UpdateInferences(string.Empty);
 			Assert.Empty(_host.Engine.Diagnostics);
@@ -138,7 +138,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job06_UserContextLanguageChangeLoadsThatKnowledgeOnce() {
+		public void UserContextLanguageChangeLoadsThatKnowledgeOnce() {
 			File.Copy("KnowledgeStore.stored.cab", Path.Combine(ConfigHelper.KnowledgeStoreFolder, "KnowledgeStore.de.cab"), true);
 			_host.Engine.InitializeWithContextTtl(string.Empty, UserContextFileHelper.ReadContext());
 			int mark = _host.Published.Count;
@@ -153,7 +153,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job07_OnDemandTriggerIsDeletedAndPublished() {
+		public void OnDemandTriggerIsDeletedAndPublished() {
 			int mark = _host.Published.Count;
 			string trigger = Path.Combine(ConfigHelper.InferencesFolder, "ondemand.trg");
 			File.WriteAllText(trigger, string.Empty);
@@ -162,7 +162,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job08_AssertScheduleKeepsTheEntriesAndRefusesOtherData() {
+		public void AssertScheduleKeepsTheEntriesAndRefusesOtherData() {
 			Send("AssertSchedule", Schedule("sc:AssertedCheck"));
 			Assert.True(HasSchedule("sc:AssertedCheck"));
 			Assert.Contains("sc:AssertedCheck", UserContextFileHelper.ReadContext());
@@ -173,7 +173,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job09_DeleteEntriesRemovesThemAndRefusesOtherData() {
+		public void DeleteEntriesRemovesThemAndRefusesOtherData() {
 			Send("AssertSchedule", Schedule("sc:DeletedCheck"));
 			Send("DeleteEntriesFromPersistedList", Schedule("sc:DeletedCheck"));
 			Assert.True(HasSchedule("sc:DeletedCheck"));
@@ -183,7 +183,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job10_DiagnosticResultAssertsSymptomsAndUpdatesInferences() {
+		public void DiagnosticResultAssertsSymptomsAndUpdatesInferences() {
 			var payload = new PowerShellExecutionResultPayload {
 				Knowledge = new DiagnosticActionKnowledge { Id = "sc:CheckDisk", GeneratesSymptomIds = new List<string> { "sc:DiskAlmostFull" } },
 				Exceptions = new List<string> { "Drive \"C:\\\" not ready" }
@@ -199,7 +199,7 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job11_DiagnosticsQueryAnswersTheScheduleCollection() {
+		public void DiagnosticsQueryAnswersTheScheduleCollection() {
 			var collection = (RetrievedScheduleCollection)CrossModuleCommunication<CrossPluginCommandXME>.Query("Solution.InferenceEngineBL", new CrossPluginCommandXME { Command = "GetDiagnosticsCommand" });
 			Assert.Equal(3, collection.Diagnostics.Count);
 			Assert.NotNull(collection.PersistedSchedule);
@@ -208,14 +208,14 @@ namespace Solution.InferenceEngineBL.Tests
 		}
 
 		[Fact]
-		public void Job12_ShutdownWaitsForTheMetrics() {
+		public void ShutdownWaitsForTheMetrics() {
 			int count = _host.OutputCount("Metrics complete");
 			Send("shutdownapp", null);
 			Assert.Equal(count + 1, _host.OutputCount("Metrics complete"));
 		}
 
 		[Fact]
-		public void Job13_CommandsForOtherModulesAreIgnored() {
+		public void CommandsForOtherModulesAreIgnored() {
 			Send("AssertSchedule", Schedule("sc:OtherModuleCheck"), null, "Solution.Scheduler");
 			Assert.False(HasSchedule("sc:OtherModuleCheck"));
 		}
