@@ -100,7 +100,7 @@ namespace Solution.InferenceEngineBL.Tests
 
 			toast.Click();
 			var navigation = _host.ProcessCommands.Single();
-			Assert.Equal(new object[] { "PELVOVANCareNavigation", "Solve", "sc:BatteryDegraded", VCHostProcess.ExecutionProcess },
+			Assert.Equal(new object[] { "VAIOCareNavigation", "Solve", "sc:BatteryDegraded", VCHostProcess.ExecutionProcess },
 				new object[] { navigation.Command, navigation.Parameter, navigation.Data, navigation.TargetProcess });
 
 			// A newer symptom before the next alert time: no second toast, from either check.

@@ -54,11 +54,11 @@ namespace Solution.InferenceEngineBL.Alert
                 var item = notificationItemStates.FirstOrDefault();
                 if (item != null)
                 {
-                    _logger.Debug("   Launch PELVOVANShell using process bridge");
+                    _logger.Debug("   Launch VAIOShell using process bridge");
                     var command = new CrossProcessCommandXME
                     {
                         Data = item.ProblemId,
-                        Command = "PELVOVANCareNavigation",
+                        Command = "VAIOCareNavigation",
                         Parameter = "Solve",
                         TargetProcess = VCHostProcess.ExecutionProcess
                     };
