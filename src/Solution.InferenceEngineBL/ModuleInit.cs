@@ -102,11 +102,11 @@ namespace Solution.InferenceEngineBL
 
         //read the kowledge from file.
         _logger.Info("   Initializing inference engine knowledge.", LoggerEx.LoggingFilter.TriageInitializing);
-        var contenttext = UserContextFileHelper.ReadContext();
-        var knowledgeLanguage = GetLanguageFromUserContext(contenttext);
+        var userContextDocument = UserContextFileHelper.ReadContext();
+        var knowledgeLanguage = GetLanguageFromUserContext(userContextDocument);
 
         var content = KnowledgeStoreFileHelper.ReadContent(knowledgeLanguage);
-        _inferenceEngine.InitializeWithContextTtl(content, contenttext);
+        _inferenceEngine.InitializeWithContextTtl(content, userContextDocument);
 
         if (AppCore.HostProcess == VCHostProcess.VCAgentService)
         {
@@ -114,8 +114,8 @@ namespace Solution.InferenceEngineBL
             {
                 try
                 {
-                    var locationServiceProxy = AppCore.ApplicationService.GetInstanceOf<ILocalizationVCAgentServiceContract>();
-                    var currentCultureName = locationServiceProxy.GetCurrentCultureName();
+                    var localizationServiceProxy = AppCore.ApplicationService.GetInstanceOf<ILocalizationVCAgentServiceContract>();
+                    var currentCultureName = localizationServiceProxy.GetCurrentCultureName();
                     if(!string.IsNullOrEmpty(currentCultureName))
                     {
                         knowledgeLanguage = currentCultureName;
@@ -125,7 +125,7 @@ namespace Solution.InferenceEngineBL
                         }
                         knowledgeLanguage = knowledgeLanguage.ToLowerInvariant();
                         content = KnowledgeStoreFileHelper.ReadContent(knowledgeLanguage);
-                        _inferenceEngine.InitializeWithContextTtl(content, contenttext);
+                        _inferenceEngine.InitializeWithContextTtl(content, userContextDocument);
                     }
                 }
                 catch (Exception ex)
