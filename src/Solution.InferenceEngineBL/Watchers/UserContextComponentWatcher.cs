@@ -17,7 +17,7 @@ namespace Solution.InferenceEngineBL.Watchers
 		#region Fields
 
 		private ISolutionInferenceEngine _actualInferenceEngine;
-		private ISolutionReasoner _inferenceEngine;
+		private ISolutionReasoner _temporaryInferenceEngine;
 		private readonly LoggerEx _logger = LoggerEx.Instance;
 
 		// To avoid race condition
@@ -30,7 +30,7 @@ namespace Solution.InferenceEngineBL.Watchers
 		// Lazily creates a single instance of the Simple Reasoner
 		private ISolutionReasoner TemporaryInferenceEngine
 		{
-			get { return _inferenceEngine ?? (_inferenceEngine = new SimpleReasoner()); }
+			get { return _temporaryInferenceEngine ?? (_temporaryInferenceEngine = new SimpleReasoner()); }
 		}
 
 		public UserContextComponentWatcher()
