@@ -29,22 +29,22 @@ namespace Solution.InferenceEngineBL.Watchers
 					Logger.Trace("Deleting old inference file.");
 					BaseFileHelper.DeleteFile(backupFile);
 
-					int x = 0;
+					int attempt = 0;
 					do {
 						try {
 							File.Move(filename, backupFile);
 							break;
 						}
 						catch(IOException) {
-							Logger.Debug("Failed to backup existing inferences file. Attempt #{0}", x);
-							x++;
+							Logger.Debug("Failed to backup existing inferences file. Attempt #{0}", attempt);
+							attempt++;
 							Thread.Sleep(150);
 						}
 						catch(Exception ex) {
 							Logger.ErrorException("Failed to backup inferences file", ex);
 							throw;
 						}
-					} while (x < 10);
+					} while (attempt < 10);
 				}
 
 				SerializationHelper.SerializeToEncryptedXml(inferenceGram, filename);
