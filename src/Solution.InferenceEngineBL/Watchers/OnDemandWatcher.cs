@@ -29,10 +29,10 @@ namespace Solution.InferenceEngineBL.Watchers
 
 		protected override void FileChanged(object sender, FileSystemEventArgs e) {
 			if(String.Compare(e.Name, "ondemand.trg", true, CultureInfo.InvariantCulture) == 0) {
-				string ondemandTargetFile = Path.Combine(ConfigHelper.InferencesFolder, "ondemand.trg");
-				if(File.Exists(ondemandTargetFile)) {
+				string ondemandTriggerFile = Path.Combine(ConfigHelper.InferencesFolder, "ondemand.trg");
+				if(File.Exists(ondemandTriggerFile)) {
 					Thread.Sleep(1000);
-					BaseFileHelper.DeleteFile(ondemandTargetFile);
+					BaseFileHelper.DeleteFile(ondemandTriggerFile);
 
 					// Notify all listeners
 					var command = new CrossPluginCommandXME {Command = "VaioCareUIDisplayed"};
