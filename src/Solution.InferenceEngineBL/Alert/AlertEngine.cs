@@ -388,7 +388,7 @@ namespace Solution.InferenceEngineBL.Alert
                     }
                     DateTime dt = GetNextDateTimeForAlert(dig);
                     item.NextAlertOn = TimeStamp.GetTimeStampStr(DateTime.SpecifyKind(dt, DateTimeKind.Local));
-                    _engine.UpdateAlertedProblemEntryForUesrContext(item);
+                    _engine.UpdateAlertedProblemEntryForUserContext(item);
                 }
             }
         }

@@ -139,7 +139,7 @@ namespace Solution.InferenceEngineCore.InferenceEngine
 			}
 		}
 
-		public void UpdateAlertedProblemEntryForUesrContext(AlertedProblemKnowledge alertedProblem) {
+		public void UpdateAlertedProblemEntryForUserContext(AlertedProblemKnowledge alertedProblem) {
 			var tb = new TurtleBuilder();
 			tb.BeginAlertedProblemEntry(alertedProblem.Id);
 			tb.AddComponent(TurtleComponent.NextAlert, alertedProblem.NextAlertOn, false);

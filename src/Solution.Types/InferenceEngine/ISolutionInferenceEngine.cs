@@ -16,6 +16,6 @@ namespace Solution.Types.InferenceEngine
 		List<ScheduleKnowledge> GetPersistedSchedule();
 		void AssertSchedule(List<ScheduleKnowledge> schedule, bool persist);
 		void RetractSchedule(List<string> ids, bool persist);
-		void UpdateAlertedProblemEntryForUesrContext(AlertedProblemKnowledge alertedProblem);
+		void UpdateAlertedProblemEntryForUserContext(AlertedProblemKnowledge alertedProblem);
 	}
 }
